@@ -5,10 +5,10 @@ namespace graphml;
 /// <summary>Types used for data within the graph.</summary>
 public enum AttrType
 {
-    [XmlEnum(Name = "boolean")] Boolean,
-    [XmlEnum(Name = "int")] Int,
-    [XmlEnum(Name = "long")] Long,
-    [XmlEnum(Name = "float")] Float,
-    [XmlEnum(Name = "double")] Double,
-    [XmlEnum(Name = "string")] String
+    [XmlEnum(Name = "boolean")] boolean,
+    [XmlEnum(Name = "int")] @int,
+    [XmlEnum(Name = "long")] @long,
+    [XmlEnum(Name = "float")] @float,
+    [XmlEnum(Name = "double")] @double,
+    [XmlEnum(Name = "string")] @string
 }

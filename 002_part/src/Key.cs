@@ -22,7 +22,7 @@ public class Key : IdElement
     }
 
     /// <summary>Constructs an empty key.</summary>
-    public Key() : this(string.Empty, EntityType.all, string.Empty, AttrType.String, new Data(string.Empty, string.Empty))
+    public Key() : this(string.Empty, EntityType.all, string.Empty, AttrType.@string, new Data(string.Empty, string.Empty))
     {
     }
 

@@ -56,5 +56,5 @@ public sealed class Hcp4Recording
 
     public long End { get; }
 
-    public IEnumerable<int> CoreIds => Cores.Select(c => c.CoreId);
+    public IEnumerable<int> CoreIds => Cores.Select(c => (int)c.CoreId);
 }

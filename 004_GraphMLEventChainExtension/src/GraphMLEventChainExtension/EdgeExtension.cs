@@ -201,9 +201,9 @@ namespace GraphMLEventChainExtension
             {
                 case EdgeRestrictionCondition.Unknown:
                     return "Unknown condition for edge (" + edge.Id + ")";
-                case EdgeRestrictionCondition.WaitUntilResolved:
-                case EdgeRestrictionCondition.IgnoreEach:
-                case EdgeRestrictionCondition.IgnoreOldest:
+                case EdgeRestrictionCondition.NoAction:
+                case EdgeRestrictionCondition.Warning:
+                case EdgeRestrictionCondition.Ignore:
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -23,14 +23,14 @@ namespace GraphMLEventChainExtension
 
 		public static readonly List<Key> Keys = new()
 		{
-			new Key(Name, EntityType.Node, Name, AttrType.String),
-			new Key(Type, EntityType.Node, Type, AttrType.String),
-			new Key(BusType, EntityType.Node, BusType, AttrType.String),
-			new Key(BusName, EntityType.Node, BusName, AttrType.String),
-			new Key(Event, EntityType.Node, Event, AttrType.String),
-			new Key(ProcessorName, EntityType.Node, ProcessorName, AttrType.String),
-			new Key(RunnableId, EntityType.Node, RunnableId, AttrType.Int),
-			new Key(AssignedTaskName, EntityType.Node, AssignedTaskName, AttrType.String)
+			new Key(Name, EntityType.node, Name, AttrType.@string),
+			new Key(Type, EntityType.node, Type, AttrType.@string),
+			new Key(BusType, EntityType.node, BusType, AttrType.@string),
+			new Key(BusName, EntityType.node, BusName, AttrType.@string),
+			new Key(Event, EntityType.node, Event, AttrType.@string),
+			new Key(ProcessorName, EntityType.node, ProcessorName, AttrType.@string),
+			new Key(RunnableId, EntityType.node, RunnableId, AttrType.@int),
+			new Key(AssignedTaskName, EntityType.node, AssignedTaskName, AttrType.@string)
 		};
 
 		#region Accessors

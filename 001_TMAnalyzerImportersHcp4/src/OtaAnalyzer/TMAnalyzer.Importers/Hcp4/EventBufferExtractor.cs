@@ -356,16 +356,16 @@ public static class EventBufferExtractor
             .ToList();
 
         var tempCore = new EvtbCore(
-            CoreId:            (byte)core,
-            Version:           4,
-            MaxBufIdx:         0,
-            TotalRuntimeSecs:  0,
-            Events:            evtbEvents);
+            coreId:            (byte)core,
+            version:           4,
+            capacity:          0,
+            durationSec:       0,
+            events:            evtbEvents);
 
         var stats = EvtbStatistics.Compute(
             new[] { tempCore },
             taskInfo,
-            sampleWindow: null);
+            range: null);
 
         string header =
             $"  {"ID",4}  {"Count",5}  {"Meas ms",8}  {"Exp ms",7}  {"Delta us",8}  " +
