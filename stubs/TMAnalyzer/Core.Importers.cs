@@ -29,3 +29,26 @@ public sealed class ImportResult
 }
 
 public sealed record ImportProgressInfo(double Percent, string Message);
+
+public enum ImporterUiFramework
+{
+    Avalonia
+}
+
+/// <summary>An importer with its own windows; the analyzer checks its licence project, then calls RunAsync.</summary>
+public interface IImporterUi
+{
+    string Title { get; }
+    string Glyph { get; }
+    ImporterUiFramework Framework { get; }
+    string RequiredLicenseProject { get; }
+    Task<string?> RunAsync(IImporterHost host, CancellationToken cancellationToken);
+}
+
+/// <summary>What the analyzer hands an importer UI: its main window and its busy indicator.</summary>
+public interface IImporterHost
+{
+    object OwnerWindow { get; }
+    string PoliciesPath { get; }
+    void SetBusy(string? message = null, float? progress = null);
+}

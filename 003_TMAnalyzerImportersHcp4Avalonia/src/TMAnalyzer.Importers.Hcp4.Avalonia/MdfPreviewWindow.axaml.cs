@@ -151,6 +151,26 @@ public partial class MdfPreviewWindow : Window
         return end > start ? (start, end) : null;
     }
 
+    /// <summary>
+    /// Selects the overlap of all recordings while there is no selection or the
+    /// selection is still the overlap set here; a range the user drew stays.
+    /// </summary>
+    private void ApplyCoverageSelection()
+    {
+        if (Preview.SelectedRange != null && !_selectionIsCoverage) return;
+        (long Start, long End)? coverage = Coverage();
+        _selectionIsCoverage = coverage != null;
+        _settingRange = true;
+        try
+        {
+            Preview.SetRange(coverage);
+        }
+        finally
+        {
+            _settingRange = false;
+        }
+    }
+
     /// <summary>Start times of the hyperperiod anchor task jobs in the reference recording (single-recording time).</summary>
     private List<long> AnchorStarts(Hcp4Recording? reference)
     {
@@ -245,7 +265,7 @@ public partial class MdfPreviewWindow : Window
                     warnings.AddRange(merged.Warnings);
                 }
 
-                ImportResult result = Hcp4Pipeline.Run(cores, taskInfo, _outputDirectory, range);
+                ImportResult result = Hcp4Pipeline.Run(cores, taskInfo, _outputDirectory, range, null, default);
                 if (warnings.Count > 0) result = new ImportResult
                 {
                     BinFiles = result.BinFiles, ReaderType = result.ReaderType,
