@@ -4,7 +4,7 @@ namespace GraphMLEventChainExtension;
 
 public static partial class GraphExtension
 {
-    public static readonly List<Key> Keys = new()
+    public static List<Key> Keys => new()
     {
         new Key(Name, EntityType.graph, Name, AttrType.@string),
         new Key(Type, EntityType.graph, Type, AttrType.@string),
