@@ -24,15 +24,13 @@ public static class Evtb
     public static long[] Every(long periodMs, int count, long offset = 0) =>
         [.. Enumerable.Range(0, count).Select(k => offset + k * periodMs * Ms)];
 
-    public static Dictionary<int, TaskInfo> Tasks(params (int Id, string Name)[] tasks) =>
-        tasks.ToDictionary(t => t.Id, t => new TaskInfo
-        {
-            Id = t.Id,
-            Name = t.Name,
-            PeriodMs = System.Text.RegularExpressions.Regex.Match(t.Name, @"_(\d+)ms_") is { Success: true } m
-                ? double.Parse(m.Groups[1].Value)
-                : null,
-        });
+    /// <summary>A task map of the given tasks, loaded by TaskMap from a CSV.</summary>
+    public static Dictionary<int, TaskInfo> Tasks(params (int Id, string Name)[] tasks)
+    {
+        using var dir = new TempDir();
+        File.WriteAllLines(dir.File("tasks.csv"), tasks.Select(t => $"{t.Name},{t.Id}"));
+        return TaskMap.Load(dir.File("tasks.csv"));
+    }
 
     /// <summary>Reads a Simple window file: its hyperperiod and each task's (offset, end) pairs.</summary>
     public static (int HyperperiodMs, Dictionary<int, List<(uint Offset, uint End)>> Jobs) ReadWindow(string path)
