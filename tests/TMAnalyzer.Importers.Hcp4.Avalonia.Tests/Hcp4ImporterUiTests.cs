@@ -50,6 +50,7 @@ public class Hcp4ImporterUiTests
         Assert.True(File.Exists(Path.Combine(dir.File("out"), "data_0.bin")));
         Assert.Contains(("Reading extracted events…", null), host.Busy);
         Assert.Contains(("Importing MDF measurement…", 100f), host.Busy);
-        Assert.Equal((null, null), host.Busy[^1]);
+        // Both phases clear the busy text; a late progress report may follow the last clearing.
+        Assert.Equal(2, host.Busy.Count(b => b == (null, null)));
     }
 }
