@@ -67,11 +67,13 @@ public class EventBufferExtractorTests
         using var dir = new TempDir();
         Mdf3Writer.Recording(dir.File("rec.mdf"), [0], drop: 6, stale: 9);
 
-        var (_, log) = await Extract(dir, dir.File("rec.mdf"));
+        var (result, log) = await Extract(dir, dir.File("rec.mdf"));
 
         Assert.Contains("Core 0  Buf 0: 10 acq  t=0.0600s..0.1600s  dt=10.0ms  *** 1 MISSING FRAME(S)", log);
         Assert.Contains("missing frame at t=0.0700s  dt=20.0ms  (~2 missed frames)", log);
         Assert.Contains("Core 0  Buf 1: 12 acq  t=0.0550s..0.1550s  dt=10.0ms  *** 1 STALE FRAME(S)", log);
         Assert.Contains("stale frame   at t=0.0975s  buf_idx=4  (identical to previous)", log);
+        List<EvtbEvent> events = [.. EvtbFile.Read(result.Files[0]).Events.Where(e => e.Transition < 2)];
+        Assert.Equal(events.Distinct().Count(), events.Count);   // the stale read adds no events again
     }
 }

@@ -159,7 +159,10 @@ public static class EventBufferExtractor
                     byte[] acqSlice = acqBuf[..nRead].ToArray();
 
                     if (prevAcqBuf is not null && nUse > 0 && nUse == prevBufIdx * 4 && acqSlice.AsSpan().SequenceEqual(prevAcqBuf))
+                    {
                         staleFrames.Add(i);
+                        continue;   // the events were decoded with the previous read
+                    }
                     prevAcqBuf = acqSlice;
                     prevBufIdx = bufIdx;
 
