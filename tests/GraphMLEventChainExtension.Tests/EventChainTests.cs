@@ -63,6 +63,12 @@ public class EventChainTests
             resolved.Edges().Select(e => $"{Name(e.Source)}>{Name(e.Target)}").Order());
         Assert.Equal([1.0, 2.0], resolved.Edges().Where(e => e.GetRestrictionType() == EdgeRestrictionType.TimeDifference).Select(e => e.GetTime()));
 
+        GraphML kept = Main();   // the edges that stay keep their ids, the spliced-in ones take free ids
+        kept.Restrict(kept.GetNode("n0")!, kept.GetNode("n3")!, EdgeRestrictionType.PreventDataLoss);
+        kept.Restrict(kept.GetNode("n0")!, kept.GetNode("n3")!, EdgeRestrictionType.PreventDataLoss);
+        kept.ResolveReferencedGraph([sub]);
+        Assert.Equal(kept.EdgeCount, kept.Edges().Select(e => e.Id).Distinct().Count());
+
         GraphML plain = Main();
         plain.ResolveReferencedGraph([]);
         Assert.Equal([NodeType.Task, NodeType.Unknown, NodeType.Unknown, NodeType.Checkpoint], plain.Nodes().Select(n => n.GetNodeType()));
@@ -72,5 +78,10 @@ public class EventChainTests
         GraphML broken = Main();
         broken.RemoveNode(broken.GetNode("n2")!);
         Assert.Throws<InvalidOperationException>(() => broken.ResolveReferencedGraph([sub]));
+
+        GraphML orphan = Main();
+        orphan.RemoveNode(orphan.GetNode("n1")!);   // a Terminate without its Start is left as it is
+        Assert.True(Task.Run(() => orphan.ResolveReferencedGraph([sub])).Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(NodeType.EventChain, orphan.GetNode("n2")!.GetNodeType());
     }
 }

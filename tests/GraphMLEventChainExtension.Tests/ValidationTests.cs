@@ -65,6 +65,8 @@ public class ValidationTests
         graphml.Restrict(a, b, EdgeRestrictionType.PreventDataLoss, EdgeRestrictionCondition.Unknown);
         graphml.Restrict(a, b, EdgeRestrictionType.Unknown);
         graphml.AddNewEdge(a, b);
+        graphml.Restrict(b, a, EdgeRestrictionType.PreventDataLoss);   // a restriction back is no cycle
+        graphml.Graph.AddEdge("e11", a.Id, "n9").SetEdgeType(EdgeType.Connection);
         Assert.Equal(
         [
             "Time difference should be greater than 0 for edge (e2)",
@@ -74,7 +76,9 @@ public class ValidationTests
             "Unknown condition for edge (e7)",
             "Unknown restriction type for edge (e8)",
             "Unknown edge type for edge (e9)",
+            "Can't find unique node matching id n9 for edge (e11)",
         ], graphml.Graph.Validate(Graphs.Settings(), []));
+        Assert.Equal(2, graphml.ToChains().Single().NodeCount);
 
         graphml.Connect(b, a);
         Assert.Equal("Graph has cycles. please specify non cyclic graph.", graphml.Validate(Graphs.Settings(), [])[^1]);

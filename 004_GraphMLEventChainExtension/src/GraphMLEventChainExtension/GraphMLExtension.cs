@@ -39,7 +39,7 @@ namespace GraphMLEventChainExtension
 		public static void ResolveReferencedGraph(this GraphML graphml, List<GraphML> graphmls)
 		{
 			// keep going until we resolved everything
-			while (graphml.Nodes().Where(it => it.GetNodeType() == NodeType.EventChain).Any())
+			while (graphml.Nodes().Where(it => it.GetNodeType() == NodeType.EventChain && it.GetNodeEvent() == NodeEvent.Start).Any())
 			{
 				// walk over all nodes
 				foreach (var node in graphml.Nodes().Where(it => it.GetNodeType() == NodeType.EventChain && it.GetNodeEvent() == NodeEvent.Start).ToList())
@@ -149,7 +149,7 @@ namespace GraphMLEventChainExtension
 			{
 				var source = graphml.GetNode(edge.Source);
 				var target = otherGraphToGraph[lastNode];
-				graphml.AddEdge(source, target).CopyDataFrom(edge);
+				graphml.AddNewEdge(source, target).CopyDataFrom(edge);
 			}
 		}
 
@@ -159,7 +159,7 @@ namespace GraphMLEventChainExtension
 			{
 				var source = otherGraphToGraph[fromNode];
 				var target = graphml.GetNode(edge.Target);
-				graphml.AddEdge(source, target).CopyDataFrom(edge);
+				graphml.AddNewEdge(source, target).CopyDataFrom(edge);
 			}
 		}
 
@@ -193,7 +193,7 @@ namespace GraphMLEventChainExtension
 			{
 				var source = otherGraph.GetNode(edge.Source);
 				var target = otherGraph.GetNode(edge.Target);
-				graphml.AddEdge(otherGraphToGraph[source], otherGraphToGraph[target]).CopyDataFrom(edge);
+				graphml.AddNewEdge(otherGraphToGraph[source], otherGraphToGraph[target]).CopyDataFrom(edge);
 			}
 		}
 
@@ -219,7 +219,7 @@ namespace GraphMLEventChainExtension
 			var ret = new List<GraphML>();
 			// create stack for each start node (a start node is a node without any incoming edge)
 			var stack = new Stack<(Node, GraphML)>();
-			var connections = graphml.Edges().Where(it => it.GetEdgeType() == EdgeType.Connection).ToList();
+			var connections = graphml.Edges().Where(it => it.GetEdgeType() == EdgeType.Connection && graphml.ContainsNode(it.Target)).ToList();
 
 			foreach (var start in graphml.Nodes().Where(node => connections.All(edge => edge.Target != node.Id)))
 			{

@@ -120,8 +120,8 @@ public static partial class GraphExtension
             visited[i] = true;
             recStack[i] = true;
 
-            foreach (var edge in model.Edges.Where(it => it.Source == model.Nodes[i].Id)
-                         .Select(it => it.Target).Select(model.GetNode).Select(it => model.Nodes.IndexOf(it)))
+            foreach (var edge in model.Edges.Where(it => it.Source == model.Nodes[i].Id && it.GetEdgeType() == EdgeType.Connection)
+                         .Select(it => it.Target).Where(model.ContainsNode).Select(model.GetNode).Select(it => model.Nodes.IndexOf(it)))
             {
                 if (IsCyclicUtil(model, edge, visited, recStack))
                     return true;
@@ -155,6 +155,8 @@ public static partial class GraphExtension
         {
             if (graph.Nodes.Count(it => it.Id == edge.Source) != 1)
                 errors.Add($"Can't find unique node matching id {edge.Source} for edge ({edge.Id})");
+            if (graph.Nodes.Count(it => it.Id == edge.Target) != 1)
+                errors.Add($"Can't find unique node matching id {edge.Target} for edge ({edge.Id})");
             errors.Add(edge.Validate());
         }
 
