@@ -28,6 +28,10 @@ public class MdfImportWindowTests
         row.Cores = "0 x";
         Ui.Click(window, "Extract");
         Assert.Equal("Recording 1: cores must be space-separated numbers, e.g. \"0 1\".", vm.StatusText);
+        row.Cores = "1 99999999999";   // too large for a core number
+        vm.SetStatus("");
+        Ui.Click(window, "Extract");
+        Assert.Equal("Recording 1: cores must be space-separated numbers, e.g. \"0 1\".", vm.StatusText);
 
         row.Cores = "1";
         Assert.Equal(dir.File("rec_timealyzer"), vm.OutputDirectory);

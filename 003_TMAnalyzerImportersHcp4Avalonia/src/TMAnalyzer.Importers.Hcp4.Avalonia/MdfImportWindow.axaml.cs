@@ -123,7 +123,7 @@ public partial class MdfImportWindow : Window
             {
                 cores.Add(row.Cores.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray());
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException or OverflowException)
             {
                 _vm.SetStatus($"{row.Title}: cores must be space-separated numbers, e.g. \"0 1\".", true);
                 return;

@@ -6,7 +6,7 @@ namespace TMAnalyzer.Importers.Hcp4.Avalonia;
 /// <summary>
 /// UI model for one HCP recording: a view over the model's
 /// <see cref="Hcp4Recording.OffsetTicks"/>. The offset is edited here in
-/// milliseconds while the model stores 100-ns ticks; the conversion
+/// milliseconds while the model stores 10-ns (100 MHz) ticks; the conversion
 /// happens at this boundary. <see cref="RefreshFromRecording"/> pulls a
 /// value that changed elsewhere into the grid.
 /// </summary>
