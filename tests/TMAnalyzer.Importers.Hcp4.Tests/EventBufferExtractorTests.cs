@@ -50,6 +50,8 @@ public class EventBufferExtractorTests
         var (excluded, log) = await Extract(dir, dir.File("rec.mdf"), exclude: "2 canrx");
         Assert.Equal([1], EvtbFile.Read(excluded.Files[0]).Events.Where(e => e.Transition < 2).Select(e => (int)e.TaskId).Distinct());
         Assert.Contains("Excluding 2 task(s): T2(OsTask_C0_FG2_10ms_Mid), T3(OsTask_C0_Irq_CanRx)", log);
+        var (_, commasLog) = await Extract(dir, dir.File("rec.mdf"), exclude: "2,canrx");   // the comma-separated form
+        Assert.Contains("Excluding 2 task(s): T2(OsTask_C0_FG2_10ms_Mid), T3(OsTask_C0_Irq_CanRx)", commasLog);
 
         var (subset, subsetLog) = await Extract(dir, dir.File("rec.mdf"), cores: [1, 5]);
         Assert.Equal([1], subset.Cores);

@@ -48,7 +48,7 @@ public static class EventBufferExtractor
 
         // Resolve exclusions (task IDs or name-substrings).
         var excludedTids = new HashSet<int>();
-        foreach (string token in (options.Exclude ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        foreach (string token in (options.Exclude ?? "").Split([' ', ','], StringSplitOptions.RemoveEmptyEntries))
         {
             if (token.All(char.IsAsciiDigit))
             {
