@@ -2,7 +2,6 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace TMAnalyzer.Importers.Hcp4;
 
@@ -82,17 +81,17 @@ public static class EvtbFile
       ushort capacity = binaryReader.ReadUInt16();
       uint count = binaryReader.ReadUInt32();
       float durationSec = binaryReader.ReadSingle();
-      List<EvtbEvent> list = new List<EvtbEvent>((int)count);
+      List<EvtbEvent> events = new List<EvtbEvent>((int)count);
       for (uint i = 0u; i < count; i++)
       {
-         long num = binaryReader.ReadInt64();
+         long ts = binaryReader.ReadInt64();
          byte taskId = binaryReader.ReadByte();
          byte transition = binaryReader.ReadByte();
          ushort buf = binaryReader.ReadUInt16();
          uint extra = binaryReader.ReadUInt32();
-         list.Add(new EvtbEvent(num, taskId, transition, buf, extra));
+         events.Add(new EvtbEvent(ts, taskId, transition, buf, extra));
       }
 
-      return new EvtbCore(coreId, version, capacity, durationSec, list);
+      return new EvtbCore(coreId, version, capacity, durationSec, events);
    }
 }

@@ -108,9 +108,9 @@ public static class EvtbStatistics
                open[taskId] = evtbEvent.Ts;
                GetList(starts, taskId).Add(evtbEvent.Ts);
             }
-            else if (open.Remove(taskId, out var value))
+            else if (open.Remove(taskId, out var startTs))
             {
-               GetList(runtimes, taskId).Add(evtbEvent.Ts - value);
+               GetList(runtimes, taskId).Add(evtbEvent.Ts - startTs);
                GetList(ends, taskId).Add(evtbEvent.Ts);
             }
             else
@@ -124,70 +124,69 @@ public static class EvtbStatistics
             Bump(missingStop, key);
          }
 
-         foreach (int item in starts.Keys.OrderBy((int t) => t))
+         foreach (int taskId in starts.Keys.OrderBy(t => t))
          {
-            List<long> list2 = starts[item];
-            if (list2.Count < 3)
+            List<long> taskStarts = starts[taskId];
+            if (taskStarts.Count < 3)
             {
                continue;
             }
 
-            double[] array = new double[list2.Count - 1];
-            for (int i = 0; i < array.Length; i++)
+            double[] periods = new double[taskStarts.Count - 1];
+            for (int i = 0; i < periods.Length; i++)
             {
-               array[i] = list2[i + 1] - list2[i];
+               periods[i] = taskStarts[i + 1] - taskStarts[i];
             }
 
-            double num = Enumerable.Average(array);
-            double sampleStd = SampleStd(array, num);
-            List<long> value2;
-            List<long> collection = (!runtimes.TryGetValue(item, out value2)) ? null : value2;
-            double num2 = ((collection != null && collection.Count > 0) ? Enumerable.Average(collection) : 0.0);
-            double num3 = ((collection == null || collection.Count <= 1) ? 0.0 : SampleStd(Enumerable.Select(collection, (long v) => (double)v), num2));
-            double num4 = 0.0;
-            if (ends.TryGetValue(item, out var value3) && value3.Count >= 3)
+            double meanPeriod = periods.Average();
+            double periodJitter = SampleStd(periods, meanPeriod);
+            runtimes.TryGetValue(taskId, out List<long>? taskRuntimes);
+            double meanRuntime = (taskRuntimes != null && taskRuntimes.Count > 0) ? taskRuntimes.Average() : 0.0;
+            double runtimeStd = (taskRuntimes == null || taskRuntimes.Count <= 1) ? 0.0 : SampleStd(taskRuntimes.Select(v => (double)v), meanRuntime);
+            double endJitter = 0.0;
+            if (ends.TryGetValue(taskId, out var taskEnds) && taskEnds.Count >= 3)
             {
-               double[] array2 = new double[value3.Count - 1];
-               for (int j = 0; j < array2.Length; j++)
+               double[] endDeltas = new double[taskEnds.Count - 1];
+               for (int j = 0; j < endDeltas.Length; j++)
                {
-                  array2[j] = value3[j + 1] - value3[j];
+                  endDeltas[j] = taskEnds[j + 1] - taskEnds[j];
                }
 
-               num4 = SampleStd(array2, Enumerable.Average(array2));
+               endJitter = SampleStd(endDeltas, endDeltas.Average());
             }
 
-            double num5 = 0.0;
-            for (int k = 0; k < list2.Count; k++)
+            double maxSkew = 0.0;
+            for (int k = 0; k < taskStarts.Count; k++)
             {
-               num5 = Math.Max(num5, Math.Abs((double)list2[k] - ((double)list2[0] + (double)k * num)));
+               maxSkew = Math.Max(maxSkew, Math.Abs(taskStarts[k] - (taskStarts[0] + k * meanPeriod)));
             }
 
-            taskInfo.TryGetValue(item, out var value4);
-            string text = value4?.Name ?? "";
-            double? periodMs = value4?.PeriodMs;
-            bool flag = false;
-            if (Hcp4Naming.IsFgPeriodic(text) && periodMs.HasValue)
+            taskInfo.TryGetValue(taskId, out var info);
+            string name = info?.Name ?? "";
+            double? periodMs = info?.PeriodMs;
+            bool isPeriodic = false;
+            if (Hcp4Naming.IsFgPeriodic(name) && periodMs.HasValue)
             {
-               double valueOrDefault = periodMs.GetValueOrDefault();
-               flag = Math.Abs(num / 100000.0 - valueOrDefault) / valueOrDefault <= 0.02;
+               double expectedMs = periodMs.GetValueOrDefault();
+               isPeriodic = Math.Abs(meanPeriod / 100000.0 - expectedMs) / expectedMs <= 0.02;
             }
 
             list.Add(new EvtbTaskStatistic
             {
                CoreId = core.CoreId,
-               TaskId = item,
-               Name = text,
-               ActivationCount = list2.Count,
-               MeanPeriodTicks = num,
-               PeriodJitterTicks = sampleStd,
-               EndJitterTicks = num4,
+               TaskId = taskId,
+               Name = name,
+               ActivationCount = taskStarts.Count,
+               MeanPeriodTicks = meanPeriod,
+               PeriodJitterTicks = periodJitter,
+               EndJitterTicks = endJitter,
                ExpectedPeriodMs = periodMs,
-               MaxSkewTicks = num5,
-               MeanRuntimeTicks = num2,
-               RuntimeStdTicks = num3,
-               IsPeriodic = flag,
-               MissingStop = missingStop.GetValueOrDefault(item),
-               MissingStart = missingStart.GetValueOrDefault(item)
+               MaxSkewTicks = maxSkew,
+               MeanRuntimeTicks = meanRuntime,
+               RuntimeStdTicks = runtimeStd,
+               IsPeriodic = isPeriodic,
+               MissingStop = missingStop.GetValueOrDefault(taskId),
+               MissingStart = missingStart.GetValueOrDefault(taskId)
             });
          }
       }
@@ -199,7 +198,7 @@ public static class EvtbStatistics
    {
       if (!map.TryGetValue(tid, out var value))
       {
-         value = (map[tid] = new List<long>());
+         map[tid] = value = new List<long>();
       }
 
       return value;
@@ -212,19 +211,19 @@ public static class EvtbStatistics
 
    private static double SampleStd(IEnumerable<double> values, double mean)
    {
-      double num = 0.0;
-      int num2 = 0;
+      double sumOfSquares = 0.0;
+      int count = 0;
       foreach (double value in values)
       {
-         num += (value - mean) * (value - mean);
-         num2++;
+         sumOfSquares += (value - mean) * (value - mean);
+         count++;
       }
 
-      if (num2 <= 1)
+      if (count <= 1)
       {
          return 0.0;
       }
 
-      return Math.Sqrt(num / (double)(num2 - 1));
+      return Math.Sqrt(sumOfSquares / (count - 1));
    }
 }
