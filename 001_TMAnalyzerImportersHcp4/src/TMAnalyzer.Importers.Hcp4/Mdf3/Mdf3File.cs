@@ -96,7 +96,6 @@ public sealed class Mdf3File : IDisposable
 
             Mdf3Group? group = null;
             long cgAddr = firstCg;
-            int cgCount = 0;
             while (cgAddr != 0)
             {
                 byte[] cg = ReadBlock(cgAddr, "CG");
@@ -147,7 +146,6 @@ public sealed class Mdf3File : IDisposable
                 }
 
                 cgAddr = nextCg;
-                cgCount++;
             }
 
             dgAddr = next;
@@ -157,7 +155,7 @@ public sealed class Mdf3File : IDisposable
     private Mdf3Channel ParseChannel(byte[] cn)
     {
         ReadOnlySpan<byte> block = cn;
-        uint nextCn = BinaryPrimitives.ReadUInt32LittleEndian(block[8..]);
+        uint ccAddr = BinaryPrimitives.ReadUInt32LittleEndian(block[8..]);
         ushort channelType = BinaryPrimitives.ReadUInt16LittleEndian(block[24..]);
 
         ReadOnlySpan<byte> shortName = block.Slice(26, 32);
@@ -174,15 +172,15 @@ public sealed class Mdf3File : IDisposable
             : Encoding.Latin1.GetString(shortName).Trim(new[] { ' ', '\t', '\n', '\r', '\0' });
 
         Mdf3Conversion? conversion = null;
-        if (nextCn != 0)
+        if (ccAddr != 0)
         {
-            byte[] cc = ReadBlock(nextCn, "CC");
+            byte[] cc = ReadBlock(ccAddr, "CC");
             ushort ccType = BinaryPrimitives.ReadUInt16LittleEndian(cc.AsSpan(42));
-            if (ccType == 0 && cc.Length >= 62)
+            if (ccType == Mdf3Conversion.Linear && cc.Length >= 62)
             {
                 double p1 = BinaryPrimitives.ReadDoubleLittleEndian(cc.AsSpan(46));
                 double p2 = BinaryPrimitives.ReadDoubleLittleEndian(cc.AsSpan(54));
-                conversion = new Mdf3Conversion(0, p2, p1);
+                conversion = new Mdf3Conversion(Mdf3Conversion.Linear, p2, p1);
             }
             else
             {
