@@ -42,7 +42,7 @@ public static class EventBufferExtractor
         var inv = CultureInfo.InvariantCulture;
 
         // Load task map: task ID → name.
-        var taskInfo  = Hcp4.TaskMap.Load(options.TaskMapCsv);
+        var taskInfo  = TaskMap.Load(options.TaskMapCsv);
         var taskNames = taskInfo.ToDictionary(kv => kv.Key, kv => kv.Value.Name);
         Out($"  Task map: {options.TaskMapCsv}  ({taskNames.Count} tasks)");
 
@@ -132,7 +132,7 @@ public static class EventBufferExtractor
                 double[] timestamps = t0Sig.Timestamps;
                 double[] samples0   = t0Sig.Samples;
 
-                double[]? bufIdxArr = mdf.Get($"Buf_idx_c{core}_b{buf}").Samples;
+                double[] bufIdxArr = mdf.Get($"Buf_idx_c{core}_b{buf}").Samples;
 
                 var byteCols = new double[nBytes][];
                 byteCols[0] = samples0;
@@ -166,7 +166,7 @@ public static class EventBufferExtractor
                     prevAcqBuf = acqSlice;
                     prevBufIdx = bufIdx;
 
-                    long ts32 = (long)(timestamps[i] * 1e8) - StmWrap;
+                    long ts32 = (long)(timestamps[i] * StmHz) - StmWrap;
                     int  tsStart = events.Count;
 
                     for (int off = 0; off + 4 <= nRead; off += 4)
@@ -188,7 +188,7 @@ public static class EventBufferExtractor
                     // Stamp swap marker at the timestamp of this acquisition's last
                     // decoded event; fall back to the CPU wall-clock timestamp if
                     // the acquisition contained no events.
-                    long swapTs = events.Count > tsStart ? events[^1].Ts32 : (long)(timestamps[i] * 1e8);
+                    long swapTs = events.Count > tsStart ? events[^1].Ts32 : (long)(timestamps[i] * StmHz);
                     swapMarkers.Add(new SwapMarker(swapTs, (uint)bufIdx, (ushort)buf));
                 }
 
@@ -236,7 +236,7 @@ public static class EventBufferExtractor
 
             int    nEvents   = sortedEvents.Count;
             int    nSwap     = sortedSwap.Count;
-            double totalSecs = (sortedEvents[^1].Ts32 - t0) / 1e8;
+            double totalSecs = (sortedEvents[^1].Ts32 - t0) / (double)StmHz;
             int    maxBufIdx = bufSet.Max(b => bufBytes.TryGetValue((core, b), out int n) ? n : 0) / 4;
 
             // ---- Write EVTB file ----

@@ -98,7 +98,7 @@ public static class EvtbStatistics
             }
 
             int taskId = evtbEvent.TaskId;
-            if (evtbEvent.Transition == 0)
+            if (evtbEvent.Transition == EventTransition.Start)
             {
                if (open.ContainsKey(taskId))
                {

@@ -217,7 +217,7 @@ public sealed class Hcp4Pipeline
                     continue;
                 }
                 int tid = ev.TaskId;
-                if (ev.Transition == 0) // STARTING
+                if (ev.Transition == EventTransition.Start) // STARTING
                 {
                     if (open.ContainsKey(tid))
                     {

@@ -180,7 +180,7 @@ public partial class MdfPreviewWindow : Window
         int? anchor = hyper is { } h ? Hcp4Pipeline.AnchorTaskId(map, h) : null;
         if (anchor == null) return [];
         return reference.Cores.SelectMany(c => c.Events)
-            .Where(e => e.Transition == 0 && e.TaskId == anchor)
+            .Where(e => e.Transition == EventTransition.Start && e.TaskId == anchor)
             .Select(e => e.Ts).OrderBy(t => t).ToList();
     }
 
