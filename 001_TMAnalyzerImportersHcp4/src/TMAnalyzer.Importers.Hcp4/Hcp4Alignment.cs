@@ -110,8 +110,8 @@ public static class Hcp4Alignment
             foreach (var ev in core.Events)
             {
                 if (ev.Transition != EventTransition.Start) continue;
-                if (!starts.TryGetValue((int)ev.TaskId, out var list))
-                    starts[(int)ev.TaskId] = list = new List<long>();
+                if (!starts.TryGetValue(ev.TaskId, out var list))
+                    starts[ev.TaskId] = list = new List<long>();
                 list.Add(ev.Ts);
             }
 

@@ -80,9 +80,9 @@ public sealed class Hcp4Pipeline
         if (range != null)
         {
             (long start, long end) = range.Value;
-            foreach (KeyValuePair<int, List<(long, long)>> kvp in jobs.ToList())
+            foreach (KeyValuePair<int, List<(long Ts, long Duration)>> kvp in jobs.ToList())
             {
-                List<(long, long)> keep = [.. kvp.Value.Where(j => j.Item1 >= start && j.Item1 <= end)];
+                List<(long Ts, long Duration)> keep = [.. kvp.Value.Where(j => j.Ts >= start && j.Ts <= end)];
                 if (keep.Count == 0)
                 {
                     jobs.Remove(kvp.Key);

@@ -39,7 +39,7 @@ public sealed class EventTraceCanvas : Control
     /// </summary>
     public static readonly StyledProperty<double> ScrollOffsetProperty =
         AvaloniaProperty.Register<EventTraceCanvas, double>(nameof(ScrollOffset), 0,
-            coerce: (_, v) => ((EventTraceCanvas)_).ClampScroll(v));
+            coerce: (o, v) => ((EventTraceCanvas)o).ClampScroll(v));
 
     static EventTraceCanvas()
     {
@@ -137,8 +137,8 @@ public sealed class EventTraceCanvas : Control
                 foreach (var taskId in taskJobs.Keys.OrderBy(t => t))
                 {
                     var jobs = taskJobs[taskId]
-                        .Select(j => (j.Item1, j.Item1 + j.Item2))
-                        .OrderBy(j => j.Item1)
+                        .Select(j => (Start: j.Ts, End: j.Ts + j.Duration))
+                        .OrderBy(j => j.Start)
                         .ToList();
                     string name = recording.TaskInfo.TryGetValue(taskId, out var info) ? info.Name : "";
                     _rows.Add(new TraceRow
@@ -151,8 +151,8 @@ public sealed class EventTraceCanvas : Control
                     });
                 }
 
-                _lossRegions[(ri, (int)core.CoreId)] = ComputeLossRegions(core);
-                _gapRegions[(ri, (int)core.CoreId)] = ComputeGapRegions(core);
+                _lossRegions[(ri, core.CoreId)] = ComputeLossRegions(core);
+                _gapRegions[(ri, core.CoreId)] = ComputeGapRegions(core);
             }
         }
 
@@ -254,7 +254,7 @@ public sealed class EventTraceCanvas : Control
         {
             if (row.Jobs.Count == 0) continue;
             long off = OffsetOf(row);
-            minTick = Math.Min(minTick, row.Jobs[0].Item1 + off);
+            minTick = Math.Min(minTick, row.Jobs[0].Start + off);
             maxTick = Math.Max(maxTick, row.Jobs[^1].End + off);
         }
         if (minTick == long.MaxValue) { minTick = 0; maxTick = 1; }
