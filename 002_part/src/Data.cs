@@ -137,19 +137,19 @@ public class Data
     /// <returns>The <see cref="bool"/> representation of the value string.</returns>
     public bool GetBool()
     {
-        if (!bool.TryParse(Value, out var num))
+        if (!bool.TryParse(Value, out var value))
         {
             throw new InvalidCastException();
         }
 
-        return num;
+        return value;
     }
 
     /// <summary>Sets the value of this data as <see cref="string"/>.</summary>
-    /// <param name="name">Value to set.</param>
-    public void SetValue(string name)
+    /// <param name="value">Value to set.</param>
+    public void SetValue(string value)
     {
-        Value = name;
+        Value = value;
     }
 
     /// <summary>Sets the value of this data as <see cref="double"/>.</summary>

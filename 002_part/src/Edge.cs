@@ -46,7 +46,7 @@ public class Edge : AbstractDataContainer
         return $"Edge({Id}: {Source} -> {Target})";
     }
 
-    /// <summary>Creates a copy of the data container createData of given edge <paramref name="edge"/>.</summary>
+    /// <summary>Adds a copy of the data of given edge <paramref name="edge"/> to this edge.</summary>
     /// <param name="edge">Edge to copy data from.</param>
     public void CopyDataFrom(Edge edge)
     {
