@@ -68,9 +68,9 @@ namespace GraphMLEventChainExtension
         }
 
         public static void SetEdgeTimeDifferenceRestrictionType(this Edge edge,
-            EdgeTimeDifferenceRestrictionType condition)
+            EdgeTimeDifferenceRestrictionType type)
         {
-            edge.SetOrAddData(EdgeTimeDifferenceRestrictionType, condition.ToString());
+            edge.SetOrAddData(EdgeTimeDifferenceRestrictionType, type.ToString());
         }
 
         public static RestrictionRelation GetEdgeRestrictionRelation(this Edge edge)
@@ -81,9 +81,9 @@ namespace GraphMLEventChainExtension
                 : default;
         }
 
-        public static void SetEdgeRestrictionRelation(this Edge edge, RestrictionRelation condition)
+        public static void SetEdgeRestrictionRelation(this Edge edge, RestrictionRelation relation)
         {
-            edge.SetOrAddData(EdgeRestrictionRelation, condition.ToString());
+            edge.SetOrAddData(EdgeRestrictionRelation, relation.ToString());
         }
 
         public static EdgeRestrictionCondition GetEdgeRestrictionCondition(this Edge edge)
@@ -171,9 +171,9 @@ namespace GraphMLEventChainExtension
             edge.SetOrAddData(RestrictionOffset, offset.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static void SetLatencyConstraintType(this Edge edge, LatencyConstraintType ltc)
+        public static void SetLatencyConstraintType(this Edge edge, LatencyConstraintType type)
         {
-            edge.SetOrAddData(ConnectionLatencyConstraintType, ltc.ToString());
+            edge.SetOrAddData(ConnectionLatencyConstraintType, type.ToString());
         }
 
         public static LatencyConstraintType GetLatencyConstraintType(this Edge edge)

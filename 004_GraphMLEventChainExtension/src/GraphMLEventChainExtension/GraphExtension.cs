@@ -120,10 +120,10 @@ public static partial class GraphExtension
             visited[i] = true;
             recStack[i] = true;
 
-            foreach (var edge in model.Edges.Where(it => it.Source == model.Nodes[i].Id && it.GetEdgeType() == EdgeType.Connection)
+            foreach (var next in model.Edges.Where(it => it.Source == model.Nodes[i].Id && it.GetEdgeType() == EdgeType.Connection)
                          .Select(it => it.Target).Where(model.ContainsNode).Select(model.GetNode).Select(it => model.Nodes.IndexOf(it)))
             {
-                if (IsCyclicUtil(model, edge, visited, recStack))
+                if (IsCyclicUtil(model, next, visited, recStack))
                     return true;
             }
 
@@ -220,26 +220,26 @@ public static partial class GraphExtension
                     {
                         case EdgeRestrictionType.TimeDifference:
                             var timeDiffType = edge.GetEdgeTimeDifferenceRestrictionType();
-                            var type2 = TimeDifferenceRestrictionType.MaxDistance;
+                            var restrictionType = TimeDifferenceRestrictionType.MaxDistance;
                             if (timeDiffType == EdgeTimeDifferenceRestrictionType.DataAge)
                             {
-                                type2 = TimeDifferenceRestrictionType.MaxAge;
+                                restrictionType = TimeDifferenceRestrictionType.MaxAge;
                             } else if (timeDiffType == EdgeTimeDifferenceRestrictionType.EventChainExecutionTime)
                             {
-                                type2 = TimeDifferenceRestrictionType.MaxExecutionTime;
+                                restrictionType = TimeDifferenceRestrictionType.MaxExecutionTime;
                             }
 
-                            var tempRestriction = new TimeDifferenceRestrictionModel(
+                            var timeDifferenceRestriction = new TimeDifferenceRestrictionModel(
                                 source,
                                 target,
                                 edge.GetTime(),
                                 relation,
                                 action,
-                                type2,
+                                restrictionType,
                                 requirementValue,
                                 descriptionValue);
 
-                            model.Add(tempRestriction);
+                            model.Add(timeDifferenceRestriction);
                             break;
                         case EdgeRestrictionType.Activation:
                             var activationRestriction = new ActivationRestrictionModel(

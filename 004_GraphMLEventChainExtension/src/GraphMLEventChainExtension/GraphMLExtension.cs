@@ -102,8 +102,8 @@ namespace GraphMLEventChainExtension
 			var lastNodes = otherGraph.GetLastNodes().ToList();
 
 			// copy all restrictions, but replace the stimulus and response with the respective nodes
-			graphml.CopyOutRestricitons(to, firstNodes, otherGraphToGraph, existingOutgoingRestrictions);
-			graphml.CopyOutRestricitons(from, lastNodes, otherGraphToGraph, existingOutgoingToRestrictions);
+			graphml.CopyOutRestrictions(to, firstNodes, otherGraphToGraph, existingOutgoingRestrictions);
+			graphml.CopyOutRestrictions(from, lastNodes, otherGraphToGraph, existingOutgoingToRestrictions);
 
 			graphml.CopyInRestrictions(to, firstNodes, otherGraphToGraph, existingIncomingRestrictions);
 			graphml.CopyInRestrictions(from, lastNodes, otherGraphToGraph, existingIncomingToRestrictions);
@@ -129,7 +129,7 @@ namespace GraphMLEventChainExtension
 		}
 
 
-		private static void CopyOutRestricitons(this GraphML graphml, Node node, List<Node> fromNodes, Dictionary<Node, Node> otherGraphToGraph, List<Edge> restrictions)
+		private static void CopyOutRestrictions(this GraphML graphml, Node node, List<Node> fromNodes, Dictionary<Node, Node> otherGraphToGraph, List<Edge> restrictions)
 		{
 			foreach (var restriction in restrictions)
 			{
@@ -317,9 +317,9 @@ namespace GraphMLEventChainExtension
 		{
 			return graphml.Graph.GetStimulusRestrictionRelation();
 		}
-		public static void SetStimulusRestrictionValue(this GraphML graphml, double relation)
+		public static void SetStimulusRestrictionValue(this GraphML graphml, double value)
 		{
-			graphml.Graph.SetStimulusRestrictionValue(relation);
+			graphml.Graph.SetStimulusRestrictionValue(value);
 		}
 		public static double GetStimulusRestrictionValue(this GraphML graphml)
 		{
@@ -334,9 +334,9 @@ namespace GraphMLEventChainExtension
 		{
 			return graphml.Graph.GetResponseRestrictionRelation();
 		}
-		public static void SetResponseRestrictionValue(this GraphML graphml, double relation)
+		public static void SetResponseRestrictionValue(this GraphML graphml, double value)
 		{
-			graphml.Graph.SetResponseRestrictionValue(relation);
+			graphml.Graph.SetResponseRestrictionValue(value);
 		}
 		public static double GetResponseRestrictionValue(this GraphML graphml)
 		{

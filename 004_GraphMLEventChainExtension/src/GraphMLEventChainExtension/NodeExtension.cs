@@ -169,7 +169,6 @@ namespace GraphMLEventChainExtension
 		public static string ValidateCheckpoint(this Node node, SystemSettings settings)
 		{
 			var name = GetName(node);
-			var busname = GetBusName(node);
 			
 			var found =
 				settings.CheckPoints.Count(it => it.Name == name);
