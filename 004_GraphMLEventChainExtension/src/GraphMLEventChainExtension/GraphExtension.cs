@@ -121,7 +121,7 @@ public static partial class GraphExtension
             recStack[i] = true;
 
             foreach (var next in model.Edges.Where(it => it.Source == model.Nodes[i].Id && it.GetEdgeType() == EdgeType.Connection)
-                         .Select(it => it.Target).Where(model.ContainsNode).Select(model.GetNode).Select(it => model.Nodes.IndexOf(it)))
+                         .Select(it => it.Target).Where(model.ContainsNode).Select(model.IndexOfNodeWithId))
             {
                 if (IsCyclicUtil(model, next, visited, recStack))
                     return true;
